@@ -19,6 +19,9 @@ namespace WarfaceLauncher
         /// <summary>Canal de atualização: "estavel" por padrão.</summary>
         public string Canal { get; set; } = "estavel";
 
+        /// <summary>Endereço do documento de descoberta do servidor (o substituto de stubs/ por padrão).</summary>
+        public string UrlDescoberta { get; set; } = "http://127.0.0.1:5080/descoberta.json";
+
         private static string Dir => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "WarfaceWelrerio");
         private static string Arq => Path.Combine(Dir, "config.json");
