@@ -63,7 +63,7 @@ namespace WarfaceLauncher.Core
                 {
                     ultimaFalha = "sem resposta de " + host;   // estourou ESTE timeout, tenta o próximo
                 }
-                catch (Exception ex) { ultimaFalha = ex.Message; }
+                catch (Exception ex) when (ex is not OperationCanceledException) { ultimaFalha = ex.Message; }
             }
 
             return new Retorno { Estado = Resultado.ServidorInacessivel,

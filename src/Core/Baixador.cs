@@ -182,7 +182,7 @@ namespace WarfaceLauncher.Core
                             ok = true;
                             break;
                         }
-                        catch (OperationCanceledException) { throw; }
+                        catch (OperationCanceledException) when (ict.IsCancellationRequested) { throw; }
                         catch (Exception ex) { erro = ex.Message; }
                     }
 
@@ -221,7 +221,7 @@ namespace WarfaceLauncher.Core
                 TentaApagar(parte);
                 jaTem = 0;
             }
-            if (jaTem == tamanhoEsperado)
+            if (jaTem == tamanhoEsperado && File.Exists(parte))
             {
                 aoProgredir(jaTem);        // já estava 100% em disco
                 return;

@@ -72,7 +72,7 @@ public static class Conta
                 return JsonSerializer.Deserialize<DetalheConta>(json,
                     new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
             }
-            catch { /* servidor offline/nao alcancado: tenta o seguinte */ }
+            catch when (!ct.IsCancellationRequested) { /* servidor offline/nao alcancado: tenta o seguinte */ }
         }
         return null;
     }

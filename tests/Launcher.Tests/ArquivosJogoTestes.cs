@@ -90,20 +90,29 @@ public sealed class ArquivosJogoTestes : IDisposable
     {
         var a = Encoding.UTF8.GetBytes("0123456789abcdef");
         var b = Encoding.UTF8.GetBytes("espelho bom");
-        var man = Man(Item("Bin64/a.dll", a), Item("b.dat", b), Item("../fora.dat", b));
+        var c = Encoding.UTF8.GetBytes("espelho lento");
+        var man = Man(Item("Bin64/a.dll", a), Item("b.dat", b), Item("../fora.dat", b),
+                      Item("c.dat", c), Item("vazio.cfg", Array.Empty<byte>()));
         var http = new HttpMemoria()
             .Servir("http://um/arquivos/" + man.arquivos[0].h + "_a.dll", a)
             .Servir("http://um/arquivos/" + man.arquivos[1].h + "_b.dat", Encoding.UTF8.GetBytes("espelho MAU"))
-            .Servir("http://dois/arquivos/" + man.arquivos[1].h + "_b.dat", b);
+            .Servir("http://dois/arquivos/" + man.arquivos[1].h + "_b.dat", b)
+            .Servir("http://dois/arquivos/" + man.arquivos[3].h + "_c.dat", c)
+            .Servir("http://um/arquivos/" + man.arquivos[4].h + "_vazio.cfg", Array.Empty<byte>());
+        http.Mudas["http://um/arquivos/" + man.arquivos[3].h + "_c.dat"] = true;   // estoura o timeout do cliente
         Grava(".wfupd/tmp/Bin64_a.dll.parte", a[..6]);           // resto de um reparo interrompido
 
         var pend = man.arquivos.Select(i => new Pendencia { Item = i, Situacao = Situacao.Faltando }).ToList();
-        var res = await new Baixador(http.Cliente(), Raiz, new[] { "http://um", "http://dois" }).BaixarAsync(pend);
+        var cliente = http.Cliente();
+        cliente.Timeout = TimeSpan.FromSeconds(1);
+        var res = await new Baixador(cliente, Raiz, new[] { "http://um", "http://dois" }).BaixarAsync(pend);
 
         Assert.Equal(a, File.ReadAllBytes(Path.Combine(Raiz, "Bin64", "a.dll")));
         Assert.Equal(6, http.Pedidos.Single(p => p.Url.EndsWith("_a.dll")).Range!.Ranges.First().From);
         Assert.Equal(b, File.ReadAllBytes(Path.Combine(Raiz, "b.dat")));
-        Assert.Equal(2, res.Aplicados);
+        Assert.Equal(c, File.ReadAllBytes(Path.Combine(Raiz, "c.dat")));
+        Assert.Empty(File.ReadAllBytes(Path.Combine(Raiz, "vazio.cfg")));
+        Assert.Equal(4, res.Aplicados);
         Assert.Equal(1, res.Falhas);
         Assert.Contains(res.Erros, e => e.StartsWith("../fora.dat"));
         Assert.False(File.Exists(Path.Combine(_tmp, "fora.dat")));

@@ -5,11 +5,13 @@ using System.Net.Http.Headers;
 namespace WarfaceLauncher.Testes;
 
 /// <summary>Servidor HTTP em memoria para os testes: responde por URL, honra Range
-/// (206 com o pedaco pedido) e anota cada pedido. URL sem rota falha como rede fora.</summary>
+/// (206 com o pedaco pedido) e anota cada pedido. URL sem rota falha como rede fora;
+/// URL muda nunca responde (ate o timeout do cliente).</summary>
 public sealed class HttpMemoria : HttpMessageHandler
 {
     public readonly ConcurrentDictionary<string, (HttpStatusCode Codigo, byte[] Corpo)> Rotas = new();
     public readonly ConcurrentQueue<(string Url, RangeHeaderValue? Range, string? Corpo)> Pedidos = new();
+    public readonly ConcurrentDictionary<string, bool> Mudas = new();
 
     public HttpMemoria Servir(string url, byte[] corpo, HttpStatusCode codigo = HttpStatusCode.OK)
     { Rotas[url] = (codigo, corpo); return this; }
@@ -21,6 +23,7 @@ public sealed class HttpMemoria : HttpMessageHandler
         var url = req.RequestUri!.ToString();
         var enviado = req.Content == null ? null : await req.Content.ReadAsStringAsync(ct);
         Pedidos.Enqueue((url, req.Headers.Range, enviado));
+        if (Mudas.ContainsKey(url)) await Task.Delay(Timeout.Infinite, ct);
         if (!Rotas.TryGetValue(url, out var r)) throw new HttpRequestException("sem rota: " + url);
 
         var de = req.Headers.Range?.Ranges.First().From;
