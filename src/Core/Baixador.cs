@@ -100,7 +100,6 @@ namespace WarfaceLauncher.Core
         {
             var total = itens.Count;
             var bytesTotais = itens.Sum(i => i.Item.s);
-            var crono = Stopwatch.StartNew();
             var res = new Resultado();
 
             var tmpDir = Path.Combine(_raiz, ".wfupd", "tmp");
