@@ -51,7 +51,7 @@ public partial class App : Application
                 if (outro.Id != eu.Id && outro.MainWindowHandle != IntPtr.Zero)
                 {
                     // 9 is SW_RESTORE, which un-minimizes the window before it is brought forward.
-                    ShowWindow(outro.MainWindowHandle, SW_RESTAURA);
+                    ShowWindow(outro.MainWindowHandle, SW_RESTORE);
                     SetForegroundWindow(outro.MainWindowHandle);
                     break;
                 }
@@ -60,7 +60,7 @@ public partial class App : Application
         catch { /* se não conseguir trazer, paciência */ }
     }
 
-    private const int SW_RESTAURA = 9;
+    private const int SW_RESTORE = 9;
 
     [DllImport("user32.dll")]
     private static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);

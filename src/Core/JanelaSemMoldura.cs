@@ -10,7 +10,7 @@ namespace WarfaceLauncher.Core;
 public static class JanelaSemMoldura
 {
     private const int WM_GETMINMAXINFO = 0x0024;
-    private const int MONITOR_PADRAO_MAIS_PROXIMO = 2;
+    private const int MONITOR_DEFAULTTONEAREST = 2;
 
     [DllImport("user32.dll")] private static extern IntPtr MonitorFromWindow(IntPtr hwnd, int flags);
     [DllImport("user32.dll")] private static extern bool GetMonitorInfo(IntPtr monitor, ref MONITORINFO info);
@@ -30,7 +30,7 @@ public static class JanelaSemMoldura
         if (msg != WM_GETMINMAXINFO) return IntPtr.Zero;
         try
         {
-            IntPtr mon = MonitorFromWindow(hwnd, MONITOR_PADRAO_MAIS_PROXIMO);
+            IntPtr mon = MonitorFromWindow(hwnd, MONITOR_DEFAULTTONEAREST);
             if (mon == IntPtr.Zero) return IntPtr.Zero;
             MONITORINFO info = new() { cbSize = Marshal.SizeOf<MONITORINFO>() };
             if (!GetMonitorInfo(mon, ref info)) return IntPtr.Zero;
