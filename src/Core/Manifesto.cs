@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace WarfaceLauncher.Core;
 
 public sealed class Manifesto
@@ -23,7 +21,7 @@ public sealed class Espelho
 {
     public string id { get; set; }
     public string nome { get; set; }
-    [JsonPropertyName("base")] public string ebase { get; set; }
+    public string @base { get; set; }
     public int prioridade { get; set; }
     public bool suporta_range { get; set; }
 }

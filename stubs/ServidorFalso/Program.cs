@@ -53,7 +53,7 @@ app.MapGet("/descoberta.json", (HttpRequest r) =>
         },
         conteudo = new ConteudoInfo
         {
-            espelhos = { new Espelho { id = "local", nome = "Espelho local", ebase = o + "/espelho",
+            espelhos = { new Espelho { id = "local", nome = "Espelho local", @base = o + "/espelho",
                                        prioridade = 1, suporta_range = true } },
             canais = { ["estavel"] = o + "/manifesto/estavel.json" },
         },
