@@ -66,15 +66,15 @@ namespace WarfaceLauncher
         private static Config Auto()
         {
             var c = new Config();
-            foreach (var suf in new[] {
+            foreach (var candidata in new[] {
                 @"C:\Warface 2022",
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "Nova pasta", "Warface 2022"),
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "Warface 2022")})
             {
                 // normaliza ANTES de testar, pra uma candidata aninhada também valer
-                var e = NormalizaRaiz(suf);
-                if (e != null && Directory.Exists(Path.Combine(e, "Bin64")))
-                { c.PastaJogo = e; break; }
+                var raiz = NormalizaRaiz(candidata);
+                if (raiz != null && Directory.Exists(Path.Combine(raiz, "Bin64")))
+                { c.PastaJogo = raiz; break; }
             }
             return c;
         }
