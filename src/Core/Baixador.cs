@@ -129,8 +129,8 @@ namespace WarfaceLauncher.Core
                 velocimetro.Registra(Interlocked.Read(ref bytesDaRede));
                 var bps = velocimetro.PorSegundo();
                 var medindo = bps <= 0;
-                var resta = medindo ? System.TimeSpan.Zero
-                    : estavel.Ajusta(System.TimeSpan.FromSeconds((bytesTotais - nos) / bps));
+                var resta = medindo ? TimeSpan.Zero
+                    : estavel.Ajusta(TimeSpan.FromSeconds((bytesTotais - nos) / bps));
                 prog.Report(new Progresso { Feitos = Volatile.Read(ref feitos), Total = total,
                                             BytesFeitos = nos, BytesTotais = bytesTotais,
                                             BytesPorSegundo = bps, Arquivo = ultimoNome,

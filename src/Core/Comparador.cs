@@ -29,7 +29,7 @@ public sealed class Comparador
         try
         {
             if (File.Exists(_cacheArq))
-                _cache = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(
+                _cache = JsonSerializer.Deserialize<Dictionary<string, string>>(
                     File.ReadAllText(_cacheArq)) ?? new();
         }
         catch { _cache = new(); }
@@ -47,7 +47,7 @@ public sealed class Comparador
         {
             Dictionary<string, string> c = new();
             if (File.Exists(caminhoCache))
-                c = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(
+                c = JsonSerializer.Deserialize<Dictionary<string, string>>(
                     File.ReadAllText(caminhoCache)) ?? new();
 
             foreach (ItemManifesto it in aplicados)
@@ -60,7 +60,7 @@ public sealed class Comparador
 
             Directory.CreateDirectory(Path.GetDirectoryName(caminhoCache)!);
             string tmp = caminhoCache + ".tmp";
-            File.WriteAllText(tmp, System.Text.Json.JsonSerializer.Serialize(c));
+            File.WriteAllText(tmp, JsonSerializer.Serialize(c));
             if (File.Exists(caminhoCache)) File.Delete(caminhoCache);
             File.Move(tmp, caminhoCache);
         }
@@ -73,7 +73,7 @@ public sealed class Comparador
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_cacheArq)!);
             string tmp = _cacheArq + ".tmp";
-            File.WriteAllText(tmp, System.Text.Json.JsonSerializer.Serialize(novo));
+            File.WriteAllText(tmp, JsonSerializer.Serialize(novo));
             if (File.Exists(_cacheArq)) File.Delete(_cacheArq);
             File.Move(tmp, _cacheArq);
         }

@@ -79,7 +79,7 @@ public static class Conta
 
     private static string Txt(string? v)
     {
-        System.Text.StringBuilder sb = new("\"");
+        StringBuilder sb = new("\"");
         string s = v ?? "";
         for (int i = 0; i < s.Length; i++)
         {

@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace WarfaceLauncher.Core;
 
 /// <summary>Atualizacao publicada em novidades.json.</summary>
